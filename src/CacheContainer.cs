@@ -24,9 +24,9 @@ public abstract class CacheContainer<TOutput> : ICacheControl where TOutput : cl
     }
 
     /// <summary>
-    /// Before the first update the ticks are 0, so this returns DateTime.MinValue rather than null.
+    /// When the value was built; null before the first build.
     /// </summary>
-    public virtual DateTime? LastUpdateDateTime => DateTime.MinValue.AddTicks(_lastUpdateDateTime);
+    public virtual DateTime? LastUpdateDateTime => _lastUpdateDateTime == 0 ? null : DateTime.MinValue.AddTicks(_lastUpdateDateTime);
 
     public virtual uint? TimeoutSeconds { get; set; }
 
@@ -63,8 +63,7 @@ public abstract class CacheContainer<TOutput> : ICacheControl where TOutput : cl
 
         var cachedDatetime = DateTime.MinValue.AddTicks(dt);
 
-        // Compares only DayOfYear, so the same day number a year apart does not trigger a refresh.
-        if (cachedDatetime.DayOfYear != now.DayOfYear) {
+        if (cachedDatetime.Date != now.Date) {
             needsUpdate = true;
         }
 
